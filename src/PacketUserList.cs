@@ -1,0 +1,9 @@
+using System.Net.Sockets;
+
+namespace ixdaRia {
+	public class PacketUserList : PacketBase {
+		public PacketUserList() {
+
+		}
+	}
+}
