@@ -128,7 +128,7 @@ namespace ixdaRia
 			{
 				foreach (string key in nvpList.Keys)
 				{
-					sb.Append("[" + key + ":" + nvpList[key] + "]\n");
+					sb.Append("[" + key + ":" + nvpList[key].packetNVP.value + "]\n");
 				}
 			}
 			return sb.ToString();

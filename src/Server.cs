@@ -485,8 +485,9 @@ namespace ixdaRia {
 				}
 
 				if (listener != null) {
-					listener.Close();
+					Socket closing = listener;
 					listener = null;
+					closing.Close();
 				}
 
 				lock(userListLock) {

@@ -1,0 +1,6 @@
+namespace ixdaRia {
+	/// <summary>
+	/// Called by NetBuffer on its read thread each time it queues a packet.
+	/// </summary>
+	public delegate void IncomingCallBack();
+}

@@ -1,0 +1,6 @@
+namespace ixdaRia {
+	public enum TargetType : byte {
+		User = 1,
+		Channel
+	}
+}
