@@ -78,15 +78,17 @@ public partial class dalvevikClientController : MonoBehaviour
 	{
 		PlayerPrefs.SetInt("voiceChatAutoGain",value);
 		
-		UnityAudioPlayer player = GetComponent<UnityAudioPlayer>();
-		if (player == null) { return; }
-		if (value == 0)
+		if (audioPlayerList == null) { return; }
+		foreach (UnityAudioPlayer player in audioPlayerList)
 		{
-			player.Equalize = false;
-		}
-		else
-		{
-			player.Equalize = true;
+			if (value == 0)
+			{
+				player.Equalize = false;
+			}
+			else
+			{
+				player.Equalize = true;
+			}
 		}
 	}
 	

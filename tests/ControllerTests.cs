@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using DaikonForge.VoIP;
+using ixdaRia;
+using UnityEngine;
+using Xunit;
+
+public class ControllerTests : ServerTest {
+	const string Ship = "quintet_ship|test";
+
+	static ControllerTests() {
+		new GameObject("_Version").AddComponent<dalvevikVersion>().voicechatserver = Dns.GetHostName() + ":55555";
+		new GameObject("_GameService").AddComponent<dalvevikGameService>().userName = "player";
+		new GameObject("_GlobalVariables").AddComponent<dalvevikGlobalVariables>();
+	}
+
+	public ControllerTests() {
+		// Once a client is in, the server listens and the controllers' first attempt succeeds.
+		Connect("probe").Stop();
+	}
+
+	// One frame of the game: Unity's Update on each controller's object, 20 ms of game time.
+	static bool Frame(params dalvevikClientController[] controllers) {
+		Time.deltaTime = 0.02f;
+		foreach (dalvevikClientController controller in controllers) controller.gameObject.SendMessage("Update");
+		Thread.Sleep(5);
+		return true;
+	}
+
+	static bool InShip(dalvevikClientController controller, int userId) {
+		ChannelItem ship = controller.DupeChannelList().Values.FirstOrDefault(c => c.packetChannel.name == Ship);
+		return ship != null && ship.packetChannel.userList.Contains(userId);
+	}
+
+	// A controller on its object as the scene holds it, started, connected and in the ship's channel.
+	static dalvevikClientController Join(string voiceSourceName) {
+		GameObject voiceSource = new GameObject(voiceSourceName);
+		voiceSource.AddComponent<UnityAudioPlayer>();
+		GameObject scene = new GameObject("_ClientController");
+		scene.AddComponent<MicrophoneInputDevice>();
+		dalvevikClientController controller = scene.AddComponent<dalvevikClientController>();
+		controller.voiceSource = voiceSource;
+		scene.SendMessage("Start");
+		WaitFor(() => Frame(controller) && controller.GetSessionID() != 0);
+		controller.CheckAutoJoinShipVoiceChat("test");
+		WaitFor(() => Frame(controller) && InShip(controller, controller.GetSessionID()));
+		return controller;
+	}
+
+	static short[] Played(string voiceSourceName, int slot) {
+		string path = voiceSourceName + "(Clone)-" + slot + ".wav";
+		if (!File.Exists(path)) return new short[0];
+		byte[] file = File.ReadAllBytes(path);
+		return Enumerable.Range(0, (file.Length - 44) / 2).Select(i => BitConverter.ToInt16(file, 44 + i * 2)).ToArray();
+	}
+
+	static void Quit(params dalvevikClientController[] controllers) {
+		foreach (dalvevikClientController controller in controllers) controller.gameObject.SendMessage("OnApplicationQuit");
+		foreach (string file in Directory.GetFiles(".", "*(Clone)-*.wav")) File.Delete(file);
+	}
+
+	[Fact]
+	public void MicrophoneOfOneComesOutOfTheOthersPlayer() {
+		string a = "A" + Guid.NewGuid().ToString("N"), b = "B" + Guid.NewGuid().ToString("N");
+		dalvevikClientController speaker = Join(a);
+		dalvevikClientController listener = Join(b);
+		WaitFor(() => Frame(speaker, listener) && InShip(speaker, listener.GetSessionID()));
+
+		short[] voice = Enumerable.Range(0, 4000).Select(i => (short) (i * 97 % 60000 - 30000)).ToArray();
+		string mic = Path.GetTempFileName();
+		using (BinaryWriter wav = new BinaryWriter(File.Create(mic))) {
+			wav.Write("RIFF".ToCharArray());
+			wav.Write(36 + voice.Length * 2);
+			wav.Write("WAVEfmt ".ToCharArray());
+			foreach (int field in new[] { 16, 1 | 1 << 16, 16000, 32000, 2 | 16 << 16, 0x61746164, voice.Length * 2 }) wav.Write(field);
+			foreach (short sample in voice) wav.Write(sample);
+		}
+		speaker.SetInputDevice(mic);
+		Assert.Equal(mic, speaker.GetCurrentInputDevice());
+
+		int slot = listener.DupeUserList()[speaker.GetSessionID()].speakerIndex;
+		short[] heard = null;
+		WaitFor(() => Frame(speaker, listener) && (heard = Played(b, slot).SkipWhile(s => s == 0).ToArray()).Length >= voice.Length);
+		Assert.Equal(voice, heard.Take(voice.Length));
+		// The speaker hears only the listener's silent microphone, never its own voice.
+		for (int i = 0; i < Client.MAX_VOICE_CHANNELS; i++) Assert.DoesNotContain(Played(a, i), s => s != 0);
+		Quit(speaker, listener);
+		File.Delete(mic);
+	}
+
+	[Fact]
+	public void PayloadThatIsNoVoiceFramePlaysNothing() {
+		string b = "B" + Guid.NewGuid().ToString("N");
+		dalvevikClientController listener = Join(b);
+		Client other = Connect("other");
+		other.SwitchChannel(Ship);
+		WaitFor(() => Frame(listener) && InShip(listener, other.id) && other.channel_id != 0);
+
+		other.SendPacketData(TargetType.Channel, other.channel_id, new byte[] { 1, 0, 0 });
+		other.SendPacketData(TargetType.Channel, other.channel_id, new byte[] { 0, 12, 0, 0 });
+		other.SendPacketData(TargetType.Channel, other.channel_id, new byte[] { 0, 3, 0, 0, 0, 1, 1 });
+		// Then one real frame, so that the listener is known to have handled all three.
+		VoicePacketWrapper frame = new VoicePacketWrapper(0, 16, Enumerable.Repeat((byte) 1, 640).ToArray());
+		byte[] headers = frame.ObtainHeaders();
+		other.SendPacketData(TargetType.Channel, other.channel_id, new byte[] { 0, (byte) headers.Length }.Concat(headers).Concat(frame.RawData).ToArray());
+
+		int slot = listener.DupeUserList()[other.id].speakerIndex;
+		WaitFor(() => Frame(listener) && Played(b, slot).Length > 0);
+		Assert.Equal(Enumerable.Repeat((short) 257, 320), Played(b, slot));
+		Quit(listener);
+		other.Stop();
+	}
+}
