@@ -52,10 +52,7 @@ namespace UnityEngine {
 		/// Calls the named method, private ones too, on each component that has it.
 		/// </summary>
 		public void SendMessage(string methodName) {
-			foreach (Component component in components.ToArray()) {
-				MethodInfo method = component.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-				if (method != null) method.Invoke(component, null);
-			}
+			foreach (Component component in components.ToArray()) Call(component, methodName);
 		}
 
 		internal GameObject Clone() {
@@ -67,8 +64,12 @@ namespace UnityEngine {
 		private void Attach(Component component) {
 			component.gameObject = this;
 			components.Add(component);
-			MethodInfo awake = component.GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-			if (awake != null) awake.Invoke(component, null);
+			Call(component, "Awake");
+		}
+
+		private static void Call(Component component, string methodName) {
+			MethodInfo method = component.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+			if (method != null) method.Invoke(component, null);
 		}
 	}
 
