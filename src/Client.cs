@@ -498,6 +498,7 @@ namespace ixdaRia
 		/// </summary>
 		private void UpdateChannelStats()
 		{
+			_channel_id = 0;
 			foreach (ChannelItem ci in channelList.Values)
 			{
 				if (ci.packetChannel.userList == null)
@@ -510,7 +511,7 @@ namespace ixdaRia
 					if (userId == _id)
 					{
 						// If our id appears in several channels, the last one enumerated wins; if
-						// it appears in none, the previous value is kept.
+						// it appears in none, the channel id stays 0.
 						_channel_id = ci.packetChannel.id;
 					}
 					UserItem ui = null;

@@ -9,8 +9,6 @@ using UnityEngine;
 using Xunit;
 
 public class ControllerTests : ServerTest {
-	const string Ship = "quintet_ship|test";
-
 	static ControllerTests() {
 		new GameObject("_Version").AddComponent<dalvevikVersion>().voicechatserver = Dns.GetHostName() + ":55555";
 		new GameObject("_GameService").AddComponent<dalvevikGameService>().userName = "player";
@@ -30,8 +28,8 @@ public class ControllerTests : ServerTest {
 		return true;
 	}
 
-	static bool InShip(dalvevikClientController controller, int userId) {
-		ChannelItem ship = controller.DupeChannelList().Values.FirstOrDefault(c => c.packetChannel.name == Ship);
+	static bool InShip(dalvevikClientController controller, int userId, string shipName = "test") {
+		ChannelItem ship = controller.DupeChannelList().Values.FirstOrDefault(c => c.packetChannel.name == controller.CurrentShipChannelName(shipName));
 		return ship != null && ship.packetChannel.userList.Contains(userId);
 	}
 
@@ -96,7 +94,7 @@ public class ControllerTests : ServerTest {
 		string b = "B" + Guid.NewGuid().ToString("N");
 		dalvevikClientController listener = Join(b);
 		Client other = Connect("other");
-		other.SwitchChannel(Ship);
+		other.SwitchChannel(listener.CurrentShipChannelName("test"));
 		WaitFor(() => Frame(listener) && InShip(listener, other.id) && other.channel_id != 0);
 
 		other.SendPacketData(TargetType.Channel, other.channel_id, new byte[] { 1, 0, 0 });
@@ -111,6 +109,31 @@ public class ControllerTests : ServerTest {
 		WaitFor(() => Frame(listener) && Played(b, slot).Length > 0);
 		Assert.Equal(Enumerable.Repeat((short) 257, 320), Played(b, slot));
 		Quit(listener);
+		other.Stop();
+	}
+
+	[Fact]
+	public void LeavingTheShipStopsTheVoiceAndTheNextShipIsJoined() {
+		dalvevikClientController controller = Join("C" + Guid.NewGuid().ToString("N"));
+		string ship = controller.CurrentShipChannelName("test");
+		Client other = Connect("other");
+		other.SwitchChannel(ship);
+		WaitFor(() => Frame(controller) && other.CheckDataQueue() != null);
+
+		controller.LeaveShipChannel();
+		// Once the controller knows it is out, an NVP set behind its last frames marks where they end at other.
+		WaitFor(() => Frame(controller) && !InShip(controller, controller.GetSessionID()));
+		controller.NVPSet("left", "1", 0);
+		WaitFor(() => other.GetNVPValue("left") == "1");
+		while (other.CheckDataQueue() != null) { }
+		for (int i = 0; i < 10; i++) Frame(controller);
+		controller.NVPSet("left", "2", 0);
+		WaitFor(() => other.GetNVPValue("left") == "2");
+		Assert.Null(other.CheckDataQueue());
+
+		controller.CheckAutoJoinShipVoiceChat("next");
+		WaitFor(() => Frame(controller) && InShip(controller, controller.GetSessionID(), "next"));
+		Quit(controller);
 		other.Stop();
 	}
 }

@@ -25,8 +25,7 @@ public class RelayTests : ServerTest {
 		Assert.Equal(a.id, a.myUserItem.packetUser.id);
 		WaitFor(() => b.DupeUserList().ContainsKey(a.id) && b.DupeUserList()[a.id].packetUser.name == "alice");
 		WaitFor(() => b.DupeChannelList().Count == 4);
-		Assert.Equal(new[] { "quintet_pre_SYSOP|SYSOP", "quintet_pre|Alpha", "quintet_pre|Beta", "quintet_pre|Delta" },
-			b.DupeChannelList().Values.Select(c => c.packetChannel.name).OrderBy(n => n, StringComparer.Ordinal));
+		Assert.Equal(new[] { 1, 2, 3, 255 }, b.DupeChannelList().Keys.OrderBy(id => id));
 		Assert.Empty(b.DupeNVPList());
 		Assert.Contains("Connected!", Logger.LogToString());
 
@@ -86,9 +85,9 @@ public class RelayTests : ServerTest {
 		Assert.Equal(0, b.DupeUserList()[b.id].speakerIndex);
 
 		a.SendLeaveChannel("t|two");
-		WaitFor(() => !Holds(b, "t|two", a.id));
+		WaitFor(() => !Holds(b, "t|two", a.id) && a.channel_id == 0);
 		b.SendLeaveChannelByPrefix("t|");
-		WaitFor(() => !Holds(a, "t|one", b.id));
+		WaitFor(() => !Holds(a, "t|one", b.id) && b.channel_id == 0);
 		a.Stop();
 		b.Stop();
 	}
