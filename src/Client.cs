@@ -103,7 +103,8 @@ namespace ixdaRia
 			pendingData = new Queue<PacketItem>();
 		}
 		/// <summary>
-		/// False before the socket has connected, after Stop, and once a read returns no bytes.
+		/// False before the socket has connected, after Stop, once a read returns no bytes and once
+		/// a send fails.
 		/// </summary>
 		public bool IsConnected()
 		{
@@ -216,11 +217,13 @@ namespace ixdaRia
 		/// </summary>
 		private void HandleIncoming()
 		{
-			if (netBuffer == null)
+			// Stop may clear netBuffer on another thread meanwhile.
+			NetBuffer buffer = netBuffer;
+			if (buffer == null)
 			{
 				return;
 			}
-			Packet p = netBuffer.CheckIncoming();
+			Packet p = buffer.CheckIncoming();
 			if (p == null)
 			{
 				return;
@@ -232,13 +235,14 @@ namespace ixdaRia
 		{
 			while (true)
 			{
-				if (netBuffer == null)
+				NetBuffer buffer = netBuffer;
+				if (buffer == null)
 				{
 					return;
 				}
 
 				// keep looping till we're out of packets..
-				Packet p = netBuffer.CheckIncoming();
+				Packet p = buffer.CheckIncoming();
 				if (p == null)
 				{
 					return;
@@ -739,6 +743,12 @@ namespace ixdaRia
 				{
 					netBuffer.Stop();
 					netBuffer = null;
+				}
+				// A connect that failed or is still pending has a socket but no netBuffer.
+				if (socket != null)
+				{
+					socket.Close();
+					socket = null;
 				}
 			}
 			catch (Exception e)

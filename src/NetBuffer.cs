@@ -118,6 +118,8 @@ namespace ixdaRia
 			catch (Exception e)
 			{
 				Logger.Log(this.GetType().ToString(), e);
+				// The queued buffer can no longer go out, so the connection counts as lost.
+				isConnected = false;
 			}
 		}
 		private void SendCallback(IAsyncResult ar)
@@ -150,6 +152,7 @@ namespace ixdaRia
 			catch (Exception e)
 			{
 				Logger.Log(this.GetType().ToString(), e);
+				isConnected = false;
 			}
 		}
 		/// <summary>

@@ -285,7 +285,8 @@ namespace ixdaRia
 						throw new Exception(packetType.ToString() + " packetSize: " + packetSize + " is way too big!!");
 					}
 					packetData = new byte[packetSize];
-					if (pos >= sizeOfBuf)
+					// An empty body is already whole, even where the read ends here.
+					if (pos >= sizeOfBuf && packetSize > 0)
 					{
 						return false;
 					}

@@ -73,7 +73,7 @@ namespace ixdaRia {
 			foreach(int user_id in channel.userList) {
 				if (user_id == excludeID) continue;
 				User user = null;
-				lock(userList) {
+				lock(userListLock) {
 					if (userList.TryGetValue(user_id, out user)) {
 						user.SendData(packetType, json);
 					}
@@ -88,7 +88,7 @@ namespace ixdaRia {
 			foreach(int user_id in channel.userList) {
 				if (user_id == excludeID) continue;
 				User user = null;
-				lock(userList) {
+				lock(userListLock) {
 					if (userList.TryGetValue(user_id, out user)) {
 						user.SendData(data);
 					}
@@ -185,7 +185,7 @@ namespace ixdaRia {
 				PacketChannel channelPacket = Json.FromJson<PacketChannel>(json);
 				Channel foundChannel = null;
 
-				lock(channelList) {
+				lock(channelListLock) {
 					foreach (Channel c in channelList.Values) {					
 						if (c.userList != null && c.userList.Contains(user.id)) {
 							c.RemoveUser(user.id);
@@ -216,7 +216,7 @@ namespace ixdaRia {
 			} else if (packetType == PacketType.ChannelLeave) {
 				string json = p.ToString();
 				PacketChannelLeave leavePacket = Json.FromJson<PacketChannelLeave>(json);
-				lock (channelList) {
+				lock (channelListLock) {
 					foreach (Channel c in channelList.Values) {					
 						if (c.name != leavePacket.name) continue;
 
@@ -230,7 +230,7 @@ namespace ixdaRia {
 			} else if (packetType == PacketType.ChannelLeaveByPrefix) {
 				string json = p.ToString();
 				PacketChannelLeaveByPrefix leavePacket = Json.FromJson<PacketChannelLeaveByPrefix>(json);
-				lock (channelList) {
+				lock (channelListLock) {
 					foreach (Channel c in channelList.Values) {					
 						if (!c.name.StartsWith(leavePacket.prefix)) continue;
 
@@ -253,7 +253,7 @@ namespace ixdaRia {
 				PacketNVP nvp = Json.FromJson<PacketNVP>(json);
 
 				if (nvp.name.Length > 0) {
-					lock(nvpList) {
+					lock(nvpListLock) {
 						NVP newNVP = new NVP(nvp.name, nvp.value, nvp.persist);
 						if (nvpList.ContainsKey(nvp.name)) {
 							nvpList[nvp.name] = newNVP;
@@ -269,7 +269,7 @@ namespace ixdaRia {
 				string json = p.ToString();
 				PacketNVPRemove nvpRemovePacket = Json.FromJson<PacketNVPRemove>(json);
 				if (nvpRemovePacket.name.Length > 0) {
-					lock(nvpList) {
+					lock(nvpListLock) {
 						if (nvpList.ContainsKey(nvpRemovePacket.name)) {
 							nvpList.Remove(nvpRemovePacket.name);
 							MessageUsers(-1, PacketType.NVPRemove, Json.ToJson(nvpRemovePacket));						
@@ -281,7 +281,7 @@ namespace ixdaRia {
 				string json = p.ToString();
 				PacketNVPRemoveByPrefix nvpRemoveByPrefixPacket = Json.FromJson<PacketNVPRemoveByPrefix>(json);
 				if (nvpRemoveByPrefixPacket.prefix.Length > 0) {
-					lock(nvpList) {
+					lock(nvpListLock) {
 						List<string> keysToRemove = new List<string>();
 
 						foreach(string name in nvpList.Keys) {
@@ -357,7 +357,7 @@ namespace ixdaRia {
 
 						foreach(int userId in c.userList) {
 
-							lock(userList) {
+							lock(userListLock) {
 								if (userList.ContainsKey(userId)) {
 									continue;
 								}

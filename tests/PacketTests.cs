@@ -31,6 +31,9 @@ public class PacketTests {
 		Assert.True(next.Process(both, both.Length, pos, out pos));
 		Assert.Equal(both.Length, pos);
 		Assert.Equal(PacketType.Ping, next.GetPacketType());
+
+		// A frame with an empty body that ends the read is whole at once.
+		Assert.Empty(Parse(Packet.BuildData(PacketType.Ping, "")).GetPacketData());
 	}
 
 	[Fact]

@@ -117,6 +117,27 @@ public class RelayTests : ServerTest {
 	}
 
 	[Fact]
+	public void PlayersJoinWhileChannelsAndNVPsChange() {
+		Client a = Connect("a");
+		Thread busy = new Thread(() => {
+			for (int i = 0; i < 1000; i++) {
+				a.SwitchChannel("r|" + i);
+				a.SendNVPSet("r|" + i, "1", 0);
+			}
+		});
+		busy.Start();
+		// Each player who joins meanwhile gets its id and the lists.
+		for (int i = 0; i < 10; i++) {
+			Client b = new Client(Dns.GetHostName(), 55555, "b" + i, string.Empty);
+			b.Start();
+			WaitFor(() => b.myUserItem != null, 5);
+			b.Stop();
+		}
+		busy.Join();
+		a.Stop();
+	}
+
+	[Fact]
 	public void DataReachesChannelMembersAndUserTargets() {
 		Client a = Connect("a");
 		Client b = Connect("b");
