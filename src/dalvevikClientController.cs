@@ -14,6 +14,7 @@ public partial class dalvevikClientController : MonoBehaviour
 	string pw = "YOUR_VOICE_SERVER_PASSWORD";
 
 	private Client client = null;
+	private Thread connectThread = null;
 	private AudioInputDeviceBase microphone = null;
 	private IAudioCodec codec = null;
 	
@@ -243,6 +244,8 @@ public partial class dalvevikClientController : MonoBehaviour
 	
 	public void Disconnect()
 	{
+		// A connect still running sets client when it ends, so it is waited for first.
+		if (connectThread != null) { connectThread.Join(); }
 		if (client != null)
 		{
 			client.Stop();
@@ -265,8 +268,11 @@ public partial class dalvevikClientController : MonoBehaviour
 		
 		ixdaRia.Logger.Log(GetType().ToString(),"Connect...");
 		
-		Thread t = new Thread(HandleConnect);
-		t.Start();
+		// The client whose connection dropped is replaced, so it is stopped first.
+		if (client != null) { client.Stop(); }
+		
+		connectThread = new Thread(HandleConnect);
+		connectThread.Start();
 	}
 	
 	public void Reconnect()
@@ -504,9 +510,9 @@ public partial class dalvevikClientController : MonoBehaviour
 			}
 			client.myUserItem.lastIncomingVoicePacket = System.DateTime.Now;
 		}
-		catch 
+		catch (System.Exception ex)
 		{
-			
+			Debug.LogError(ex.Message + "\n" + ex.StackTrace);
 		}
 	}
 }

@@ -365,17 +365,19 @@ public class dalvevikVoiceChat : MonoBehaviour
 	private IEnumerator StopAndSend()
 	{
 		Microphone.End(null);
+		// A button still held restarts the recording next frame and sets recordingTime to 0.
+		float clipLength		= recordingTime;
 		yield return null;
 
 		if(recording != null)
 		{
 			int newNumberOfSamples = 0;
-			byte[] buffer 		= dalvevikAudioController.DownSampleToByteBuffer(recording, downsampleFrequency, recordingTime, out newNumberOfSamples);
+			byte[] buffer 		= dalvevikAudioController.DownSampleToByteBuffer(recording, downsampleFrequency, clipLength, out newNumberOfSamples);
 			recording			= null;
 
-			if(recordingTime > minimumClipLength)
+			if(clipLength > minimumClipLength)
 				dalvevikNet.SendVoiceChat(buffer,
-					         recordingTime,
+					         clipLength,
 					         downsampleFrequency,
 					         1,
 					         newNumberOfSamples);

@@ -33,8 +33,8 @@ public class ControllerTests : ServerTest {
 		return ship != null && ship.packetChannel.userList.Contains(userId);
 	}
 
-	// A controller on its object as the scene holds it, started, connected and in the ship's channel.
-	static dalvevikClientController Join(string voiceSourceName) {
+	// A controller on its object as the scene holds it, started.
+	static dalvevikClientController Started(string voiceSourceName) {
 		GameObject voiceSource = new GameObject(voiceSourceName);
 		voiceSource.AddComponent<UnityAudioPlayer>();
 		GameObject scene = new GameObject("_ClientController");
@@ -42,6 +42,12 @@ public class ControllerTests : ServerTest {
 		dalvevikClientController controller = scene.AddComponent<dalvevikClientController>();
 		controller.voiceSource = voiceSource;
 		scene.SendMessage("Start");
+		return controller;
+	}
+
+	// Started, connected and in the ship's channel.
+	static dalvevikClientController Join(string voiceSourceName) {
+		dalvevikClientController controller = Started(voiceSourceName);
 		WaitFor(() => Frame(controller) && controller.GetSessionID() != 0);
 		controller.CheckAutoJoinShipVoiceChat("test");
 		WaitFor(() => Frame(controller) && InShip(controller, controller.GetSessionID()));
@@ -108,6 +114,14 @@ public class ControllerTests : ServerTest {
 		int slot = listener.DupeUserList()[other.id].speakerIndex;
 		WaitFor(() => Frame(listener) && Played(b, slot).Length > 0);
 		Assert.Equal(Enumerable.Repeat((short) 257, 320), Played(b, slot));
+
+		// Auto gain brings the next frame to the players' peak of one half.
+		listener.SetVoiceChatAutoGain(1);
+		frame.Index = 1;
+		other.SendPacketData(TargetType.Channel, other.channel_id, new byte[] { 0, (byte) headers.Length }.Concat(frame.ObtainHeaders()).Concat(frame.RawData).ToArray());
+		WaitFor(() => Frame(listener) && Played(b, slot).Length > 320);
+		listener.SetVoiceChatAutoGain(0);
+		Assert.Equal(Enumerable.Repeat((short) 16384, 320), Played(b, slot).Skip(320));
 		Quit(listener);
 		other.Stop();
 	}
@@ -135,5 +149,15 @@ public class ControllerTests : ServerTest {
 		WaitFor(() => Frame(controller) && InShip(controller, controller.GetSessionID(), "next"));
 		Quit(controller);
 		other.Stop();
+	}
+
+	[Fact]
+	public void QuitWhileConnectingLeavesNoConnection() {
+		dalvevikClientController controller = Started("Q" + Guid.NewGuid().ToString("N"));
+		// The first Update starts connecting, and the game quits at once.
+		controller.gameObject.SendMessage("Update");
+		Quit(controller);
+		Thread.Sleep(1000);
+		Assert.False(controller.IsConnected());
 	}
 }
