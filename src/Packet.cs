@@ -78,16 +78,16 @@ namespace ixdaRia
 		public byte[] GetDataPacket( int user_id )
 		{
 			int pos = 0;
-			byte[] noomb = new byte[1 + 4 + 4 + packetData.Length];
-			noomb[pos++] = (byte)PacketType.DataIncoming;
+			byte[] dataPacket = new byte[1 + 4 + 4 + packetData.Length];
+			dataPacket[pos++] = (byte)PacketType.DataIncoming;
 			byte[] userIdBuf = IntToSizeBuf( user_id );
-			Buffer.BlockCopy( userIdBuf, 0, noomb, pos, 4 );
+			Buffer.BlockCopy( userIdBuf, 0, dataPacket, pos, 4 );
 			pos += 4;
 			byte[] sizeBuf = IntToSizeBuf( packetSize );
-			Buffer.BlockCopy( sizeBuf, 0, noomb, pos, 4 );
+			Buffer.BlockCopy( sizeBuf, 0, dataPacket, pos, 4 );
 			pos += 4;
-			Buffer.BlockCopy( packetData, 0, noomb, pos, packetSize );
-			return noomb;
+			Buffer.BlockCopy( packetData, 0, dataPacket, pos, packetSize );
+			return dataPacket;
 		}
 		public static byte[] BuildData(PacketType packetType, string json)
 		{
@@ -295,18 +295,18 @@ namespace ixdaRia
 				{
 					// Copies at most what this packet still needs, leaving any following bytes for
 					// the next packet.
-					int obl = sizeOfBuf - pos;
+					int bytesInBuf = sizeOfBuf - pos;
 					int bytesLeft = packetSize - packetPos;
-					if (obl >= bytesLeft)
+					if (bytesInBuf >= bytesLeft)
 					{
 						Buffer.BlockCopy(buf, pos, packetData, packetPos, bytesLeft);
 						packetPos += bytesLeft;
 						pos += bytesLeft;
 						return true;
 					}
-					Buffer.BlockCopy(buf, pos, packetData, packetPos, obl);
-					packetPos += obl;
-					pos += obl;
+					Buffer.BlockCopy(buf, pos, packetData, packetPos, bytesInBuf);
+					packetPos += bytesInBuf;
+					pos += bytesInBuf;
 					return false;
 				}
 			}
@@ -325,8 +325,7 @@ namespace ixdaRia
 		public static int SizeBufToInt(byte[] buf, int pos)
 		{
 			Array.Reverse(buf, pos, 4);
-			int wifvar = BitConverter.ToInt32(buf, pos);
-			return wifvar;
+			return BitConverter.ToInt32(buf, pos);
 		}
 		/// <summary>
 		/// Produces big-endian bytes on any host; for example 258 becomes 00 00 01 02.
