@@ -31,7 +31,7 @@ namespace ixdaRia
 		public PacketNVP packetNVP;
 	};
 
-	// Locally constructed store and send packet for b
+	// A name-value pair as the server stores and sends it
 	public class NVP
 	{
 		public NVP(string name, string value, int persist)
@@ -301,11 +301,11 @@ namespace ixdaRia
 				lock (userListLock)
 				{
 					string json = packet.ToString();
-					Dictionary<int, PacketUser> al = Json.FromJson<Dictionary<int, PacketUser>>(json);
+					Dictionary<int, PacketUser> received = Json.FromJson<Dictionary<int, PacketUser>>(json);
 					// A full list replaces the old dictionary, dropping any per-user state such as
 					// speakerIndex and nextFrameIndex.
 					userList = new Dictionary<int, UserItem>();
-					foreach (PacketUser p in al.Values)
+					foreach (PacketUser p in received.Values)
 					{
 						UserItem ui = new UserItem();
 						// Starts one minute in the past so a freshly listed user does not count as
@@ -325,9 +325,9 @@ namespace ixdaRia
 				lock (channelListLock)
 				{
 					string json = packet.ToString();
-					Dictionary<int, PacketChannel> al = Json.FromJson<Dictionary<int, PacketChannel>>(json);
+					Dictionary<int, PacketChannel> received = Json.FromJson<Dictionary<int, PacketChannel>>(json);
 					channelList = new Dictionary<int, ChannelItem>();
-					foreach (PacketChannel pc in al.Values)
+					foreach (PacketChannel pc in received.Values)
 					{
 						ChannelItem chanItem = new ChannelItem();
 						chanItem.packetChannel = pc;
@@ -344,9 +344,9 @@ namespace ixdaRia
 				lock (nvpListLock)
 				{
 					string json = packet.ToString();
-					Dictionary<string, PacketNVP> al = Json.FromJson<Dictionary<string, PacketNVP>>(json);
+					Dictionary<string, PacketNVP> received = Json.FromJson<Dictionary<string, PacketNVP>>(json);
 					nvpList = new Dictionary<string, NVPItem>();
-					foreach (PacketNVP p in al.Values)
+					foreach (PacketNVP p in received.Values)
 					{
 						NVPItem nvpItem = new NVPItem();
 						nvpItem.packetNVP = p;
@@ -446,22 +446,22 @@ namespace ixdaRia
 			if (pt == PacketType.NVPUpdate)
 			{
 				string json = packet.ToString();
-				PacketNVP pc = Json.FromJson<PacketNVP>(json);
+				PacketNVP pn = Json.FromJson<PacketNVP>(json);
 				lock (nvpListLock)
 				{
 					if (nvpList == null)
 					{
 						nvpList = new Dictionary<string, NVPItem>();
 					}
-					if (nvpList.ContainsKey(pc.name))
+					if (nvpList.ContainsKey(pn.name))
 					{
-						nvpList[pc.name].packetNVP = pc;
+						nvpList[pn.name].packetNVP = pn;
 					}
 					else
 					{
 						NVPItem nvp = new NVPItem();
-						nvp.packetNVP = pc;
-						nvpList.Add(pc.name, nvp);
+						nvp.packetNVP = pn;
+						nvpList.Add(pn.name, nvp);
 					}
 				}
 				return;
@@ -469,16 +469,16 @@ namespace ixdaRia
 			if (pt == PacketType.NVPRemove)
 			{
 				string json = packet.ToString();
-				PacketNVPRemove pc = Json.FromJson<PacketNVPRemove>(json);
+				PacketNVPRemove pn = Json.FromJson<PacketNVPRemove>(json);
 				lock (nvpListLock)
 				{
 					if (nvpList == null)
 					{
 						nvpList = new Dictionary<string, NVPItem>();
 					}
-					if (nvpList.ContainsKey(pc.name))
+					if (nvpList.ContainsKey(pn.name))
 					{
-						nvpList.Remove(pc.name);
+						nvpList.Remove(pn.name);
 					}
 				}
 				return;
@@ -627,10 +627,10 @@ namespace ixdaRia
 			}
 			netBuffer.SendData(abPacketData);
 		}
-		public void SendNVPRemoveByPrefix(string nvpName)
+		public void SendNVPRemoveByPrefix(string prefix)
 		{
 			PacketNVPRemoveByPrefix p = new PacketNVPRemoveByPrefix();
-			p.prefix = nvpName;
+			p.prefix = prefix;
 			byte[] abPacketData = p.ToPacketData(PacketType.NVPRemoveByPrefix);
 			if (netBuffer == null)
 			{
@@ -650,7 +650,7 @@ namespace ixdaRia
 		}
 		public void SendPacketChannelList()
 		{
-			PacketUserList p = new PacketUserList();
+			PacketChannelList p = new PacketChannelList();
 			byte[] abPacketData = p.ToPacketData(PacketType.ChannelList);
 			if (netBuffer == null)
 			{
@@ -685,7 +685,7 @@ namespace ixdaRia
 			int pos = 0;
 
 			packetData[pos++] = (byte)PacketType.Data;
-			packetData[pos++] = (byte)1;
+			packetData[pos++] = 1;
 			packetData[pos++] = (byte)targetType;
 
 			byte[] targetIntBuf = Packet.IntToSizeBuf(target_id);
