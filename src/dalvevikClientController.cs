@@ -163,10 +163,10 @@ public partial class dalvevikClientController : MonoBehaviour
 		return client.NVPDebug();
 	}
 	
-	public void NVPRemoveByPrefix(string nvpName)
+	public void NVPRemoveByPrefix(string prefix)
 	{
 		if (client == null) { return; }
-		client.SendNVPRemoveByPrefix(nvpName);
+		client.SendNVPRemoveByPrefix(prefix);
 	}
 	
 	public static dalvevikClientController GetSceneClientController()
@@ -501,9 +501,8 @@ public partial class dalvevikClientController : MonoBehaviour
 			{
 				VoicePacketWrapper frame = encodedFrame.Value;
 				frame.Index = client.myUserItem.nextFrameIndex++;
-				encodedFrame = frame;
 				// send the encoded audio data to the current channel
-				OnAudioDataEncoded(encodedFrame.Value);
+				OnAudioDataEncoded(frame);
 				
 				// ask for the next encoded frame
 				encodedFrame = codec.GetNextEncodedFrame();
