@@ -59,11 +59,11 @@ namespace ixdaRia {
 			if (className != String.Empty) toLog += " [" + className + "]";
 			toLog += " " + s;
 
-			string lastIndex = String.Empty;
+			string lastEntry = String.Empty;
 
 			lock(log_lock) {
-				if (log.Count > 0) lastIndex = log[log.Count-1];
-				if (toLog != lastIndex) {
+				if (log.Count > 0) lastEntry = log[log.Count-1];
+				if (toLog != lastEntry) {
 					log.Add(toLog);
 
 					if (log.Count > 1000) {

@@ -124,14 +124,13 @@ namespace ixdaRia
 		}
 		private void SendCallback(IAsyncResult ar)
 		{
-			int iLen = 0;
 			if (socket == null)
 			{
 				return;
 			}
 			try
 			{
-				iLen = socket.EndSend(ar);
+				socket.EndSend(ar);
 
 				lock (outgoingQueueLock)
 				{

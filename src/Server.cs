@@ -160,10 +160,10 @@ namespace ixdaRia {
 					}
 
 					user.SetName(connectPacket.name);
-					string json2 = Json.ToJson(user);
+					string userJson = Json.ToJson(user);
 
 					foreach (User u in userList.Values) {
-						u.SendData(PacketType.UserUpdate, json2);
+						u.SendData(PacketType.UserUpdate, userJson);
 					}
 				}
 			} else if (packetType == PacketType.Ping) {
