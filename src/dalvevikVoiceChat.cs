@@ -135,7 +135,7 @@ public class dalvevikVoiceChat : MonoBehaviour
 		}
 
 		// e.g. 3.2 s recorded shows "6.8".
-		float timeLeft = (float)maxLengthInSeconds - recordingTime;
+		float timeLeft = maxLengthInSeconds - recordingTime;
 
 		return "Recording time Left: <color=#ff0000>"+timeLeft.ToString("0.0")+"</color>";
 	}
@@ -149,7 +149,7 @@ public class dalvevikVoiceChat : MonoBehaviour
 			return result;
 		}
 
-		float timeLeft 		= (float)maxLengthInSeconds - recordingTime;
+		float timeLeft 		= maxLengthInSeconds - recordingTime;
 		return "<color=#aa0000>"+result+": "+timeLeft.ToString("0.0")+"</color>";
 	}
 
